@@ -1,0 +1,20 @@
+using Interop.Ace;
+
+namespace Ace
+{
+	internal interface ISubBrokerEvents
+	{
+		void FocusInAceArea(IAceArea area, SubBrokerID ID);
+		void FocusNotInAceArea(SubBrokerID ID);
+
+		void UIAFocusEventsStarted();
+		void UIAFocusEventsStopped();
+	}
+
+	public enum SubBrokerID
+	{
+		None = 0,
+		UIA = 1,
+		MSAA = 2,
+	}
+}

@@ -1,0 +1,14 @@
+using System;
+
+namespace Ace.Extensions 
+{
+    static class DebugExtensions
+    {
+        public static void Write(this Exception ex)
+        {
+            foreach (var str in ex.ToString().Split('\n'))
+            {
+            }
+        }
+    }
+}

@@ -1,0 +1,6 @@
+using Interop.UIAutomation;
+
+namespace Ace.Listeners
+{
+	internal delegate void UIAEventDelegate(IUIAutomationElement element);
+}
