@@ -2,7 +2,7 @@ using Interop.Ace;
 
 namespace Ace
 {
-	internal interface ISubBrokerEvents
+	public interface ISubBrokerEvents
 	{
 		void FocusInAceArea(IAceArea area, SubBrokerID ID);
 		void FocusNotInAceArea(SubBrokerID ID);

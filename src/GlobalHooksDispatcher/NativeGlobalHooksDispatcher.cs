@@ -7,6 +7,13 @@ namespace GlobalHooksDispatcher
 	{
 		// high level wrappers for the P/invoke stuff to keep the complexity away
 
+		[Flags]
+		public enum SubscribeFlag
+		{
+			WINEVENT_OUTOFCONTEXT = 0,
+			WINEVENT_SKIPOWNPROCESS = 2,
+		}
+
 		public delegate IntPtr HookProc(int nCode, IntPtr wParam, IntPtr lParam);
 
 		public delegate void WinEventProc(

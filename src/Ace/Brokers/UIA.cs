@@ -6,7 +6,7 @@ using Interop.UIAutomation;
 using Marshal = System.Runtime.InteropServices.Marshal;
 using System;
 using System.Runtime.InteropServices;
-using UIAConstants = Interop.UIAutomationClient.UIAutomationClient;
+using UIAConstants = UIAExtensions.UIAConstants;
 
 namespace Ace.Brokers
 {

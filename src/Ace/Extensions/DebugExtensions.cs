@@ -1,4 +1,5 @@
 using System;
+using FSLogging;
 
 namespace Ace.Extensions 
 {
@@ -8,6 +9,7 @@ namespace Ace.Extensions
         {
             foreach (var str in ex.ToString().Split('\n'))
             {
+                Logging.FSLogError(Logging.Base, str);
             }
         }
     }

@@ -14,6 +14,7 @@ namespace Ace.Providers
     {
 
         private readonly CUIAutomation m_UIA = new CUIAutomation();
+        protected GenericUIA.Area m_area;
 
         public static Ace_CursorTypes CursorType
         {

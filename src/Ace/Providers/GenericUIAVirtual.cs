@@ -109,6 +109,11 @@ namespace Ace.Providers
 
 
 
+        private static int? GetEditPosition(IUIAutomationElement element)
+        {
+            return GetUniqueID(element);
+        }
+
         private static int GetUniqueID(IUIAutomationElement element)
         {
             if (element == null)
