@@ -149,10 +149,12 @@ namespace Interop.UIAutomation
                 topLevel = topLevel.Parent;
             }
 
+            // the handlers registered when the focus moves hear of it
+            List<object> handlers = Handlers(FocusChanged);
             Focused = element;
             SetForegroundWindow(topLevel.CurrentNativeWindowHandle);
             NotifyWinEvent(EVENT_OBJECT_FOCUS, window.CurrentNativeWindowHandle, OBJID_CLIENT, CHILDID_SELF);
-            foreach (IUIAutomationFocusChangedEventHandler handler in Handlers(FocusChanged))
+            foreach (IUIAutomationFocusChangedEventHandler handler in handlers)
             {
                 handler.HandleFocusChangedEvent(element);
             }
