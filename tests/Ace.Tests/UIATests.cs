@@ -51,6 +51,7 @@ namespace Ace.Tests
 
                 reader.Run("window notepad Notepad notepad.exe", "focus notepad");
                 reader.Expect("FocusNotInAceArea UIA", "FocusNotInAceArea MSAA", "UIAFocusEventsStopped", "FocusNotInAceArea UIA");
+                Assert.True(Reader.WaitFor(() => !Desktop.Listening));
 
                 // neither the frame host's CoreWindow nor search's, without Cortana support, starts UIA
                 reader.Run("window frame " + CoreWindow + " ApplicationFrameHost.exe", "focus frame");
