@@ -1,6 +1,9 @@
 using System;
+using System.Reflection;
+using Ace.Listeners;
 using GlobalHooksDispatcher;
 using Interop.Ace;
+using Win32API;
 using Xunit;
 
 namespace Ace.Tests
@@ -23,6 +26,12 @@ namespace Ace.Tests
                 reader.Expect("FocusInAceArea MSAA");
                 reader.Run("focus start");
                 reader.Expect("FocusNotInAceArea MSAA");
+
+                // an ordinary message to the listener's thread leaves its loop running
+                var threadID = (uint)typeof(MSAAListener).GetField("m_threadID", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                Assert.True(Win32.PostThreadMessage(threadID, 0x0400, UIntPtr.Zero, IntPtr.Zero));
+                reader.Run("focus kindle");
+                reader.Expect("FocusInAceArea MSAA");
 
                 reader.Broker.CursorType = Ace_CursorTypes.Ace_CursorJawsUIA;
                 reader.Run("focus kindle");

@@ -8,7 +8,7 @@ namespace Ace.Listeners
         public static void Run()
         {
             Win32.MSG msg;
-            while (Win32.GetMessage(out msg, IntPtr.Zero, 0, 0) == 0)
+            while (Win32.GetMessage(out msg, IntPtr.Zero, 0, 0) > 0)
             {
                 if (msg.Message == (uint)MessageType.WM_QUIT)
                     break;
