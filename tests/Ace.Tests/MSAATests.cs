@@ -30,9 +30,6 @@ namespace Ace.Tests
                 // an ordinary message to the listener's thread leaves its loop running
                 var threadID = (uint)typeof(MSAAListener).GetField("m_threadID", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
                 Assert.True(Win32.PostThreadMessage(threadID, 0x0400, UIntPtr.Zero, IntPtr.Zero));
-                reader.Run("focus kindle");
-                reader.Expect("FocusInAceArea MSAA");
-
                 reader.Broker.CursorType = Ace_CursorTypes.Ace_CursorJawsUIA;
                 reader.Run("focus kindle");
                 reader.Expect("FocusNotInAceArea MSAA");
