@@ -44,7 +44,7 @@ namespace Utilities
 
     public IEnumerator GetEnumerator()
     {
-      return (IEnumerator)m_list.GetEnumerator();
+      return m_list.GetEnumerator();
     }
   }
 }

@@ -25,7 +25,7 @@ namespace Ace.Providers
         {
             int areaID = GetAreaID(element);
 
-            if (m_area == null || (GenericUIAProcessInfo.ProcessID != element.CachedProcessId) || ((int)areaID != m_ID))
+            if (m_area == null || (GenericUIAProcessInfo.ProcessID != element.CachedProcessId) || (areaID != m_ID))
             {
                 m_area = new GenericUIA.Area(element, Interop.Ace.Ace_CursorTypes.Ace_CursorInvisibleUIA);
                 m_ID = areaID;
