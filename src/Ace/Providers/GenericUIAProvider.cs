@@ -135,17 +135,17 @@ namespace Ace.Providers
                 return "";
             }
 
-            String temp = Win32.GetWindowClassName(element.CurrentNativeWindowHandle);
-            while (temp.IsEmpty() && element != null)
+            String windowClass = Win32.GetWindowClassName(element.CurrentNativeWindowHandle);
+            while (windowClass.IsEmpty() && element != null)
             {
                 element = m_UIA.RawViewWalker.GetParentElement(element);
                 if (element != null)
                 {
-                    temp = Win32.GetWindowClassName(element.CurrentNativeWindowHandle);
+                    windowClass = Win32.GetWindowClassName(element.CurrentNativeWindowHandle);
                 }
             }
 
-            return temp;
+            return windowClass;
         }
     }
 }

@@ -31,7 +31,7 @@ namespace Ace.Providers
             if (!IsKindleProcess(triad.window))
                 return false;
 
-            return IsDocumentOrWindow(triad);
+            return IsDocument(triad);
         }
 
         bool IsKindleProcess(IntPtr window)
@@ -42,7 +42,7 @@ namespace Ace.Providers
             return 0 == String.Compare(Win32.GetProcessName(window), "Kindle");
         }
 
-        bool IsDocumentOrWindow(MSAATriad triad)
+        bool IsDocument(MSAATriad triad)
         {
             var acc = new Accessible(triad);
             if (!acc)
