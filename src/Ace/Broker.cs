@@ -3,7 +3,7 @@ using Ace.Providers;
 
 namespace Ace
 {
-    // The start: the screen reader creates it with its own ISubBrokerEvents and hands on its settings.
+    // The screen reader creates it with its own ISubBrokerEvents and hands on its settings.
     public class Broker
     {
         private readonly Brokers.MSAA m_MSAA;
